@@ -323,7 +323,7 @@ public partial class MainWindow : Window
     private static string Where(Fingering f)
     {
         if (f.IsEmpty) return "no notes";
-        var (_, barre) = f.SuggestFingers();
+        var (_, barre, _) = f.SuggestFingers();
         if (barre is { } b) return $"barre {b.Fret}";
         return f.MaxFretUsed <= 4 ? "open" : $"fret {f.MinFret}";
     }
