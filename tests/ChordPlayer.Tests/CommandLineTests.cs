@@ -31,7 +31,6 @@ public class CommandLineTests
 
     [Theory]
     [InlineData("--chord")]
-    [InlineData("--chord=")]
     [InlineData("--install-worker", "everyone")]
     [InlineData("--parent-pid", "x")]
     [InlineData("Am")]

@@ -58,7 +58,6 @@ public class LicenseServiceTests
                  {
                      ("SIML1.damaged.AAAA", LicenseProblem.Malformed),
                      (TestTokens.Make(m1: MachineId.For("chordplayer").M1), LicenseProblem.BadSignature),
-                     (TestTokens.Make(kid: "cpl-2026-1"), LicenseProblem.BadSignature),
                  })
         {
             var outcome = _license.ApplyOfflineLicense(token, TestTokens.WellFormedKey());

@@ -37,6 +37,17 @@ public class StoreTests
     }
 
     [Fact]
+    public void Unreadable_or_out_of_range_settings_give_the_defaults()
+    {
+        File.WriteAllText(_settings.FilePath, "{ \"FretsShown\": 13, \"Volume\": 300, \"Sharps\": true }");
+        var fixedUp = _settings.Load();
+        Assert.Equal((15, 127, true), (fixedUp.FretsShown, fixedUp.Volume, fixedUp.Sharps));
+
+        File.WriteAllText(_settings.FilePath, "{ \"FretsShown\": ");
+        Assert.Equal(new AppSettings().LastChord, _settings.Load().LastChord);
+    }
+
+    [Fact]
     public void Edits_to_the_chord_list_are_saved_and_load_back()
     {
         var library = _chords.Load();
@@ -49,12 +60,13 @@ public class StoreTests
         var added = library.Add(ChordSymbol.Parse("Am")!, Fingering.Parse("x 0 7 5 5 5")!);
         library.Replace(am, 0, Fingering.Parse("5 7 7 5 5 5")!);
         library.MakeFirst(am, added);
+        Assert.Equal(0, library.Add(am, Fingering.Parse("x07555")!));
         library.Add(slash, Fingering.Parse("x 4 x 3 6 6")!);
         library.Add(ChordSymbol.Parse("Bbm/Db")!, Fingering.Parse("x 4 3 3 2 x")!);
         library.Remove(slash, 0);
         _chords.Save(library);
 
-        Assert.Equal(6, changes);
+        Assert.Equal(7, changes);
         var loaded = _chords.Load();
         Assert.Null(_chords.LoadProblem);
         Assert.Equal(["x 0 7 5 5 5", "5 7 7 5 5 5"], loaded.Find(am)!.Fingerings.Take(2).Select(f => f.Format()));
