@@ -29,7 +29,7 @@ public static class Installer
 
     public static string CurrentExe => Environment.ProcessPath!;
 
-    public static Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
+    public static Version CurrentVersion => Version.Parse(FormatVersion(Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0)));
 
     /// <summary>"2.0.1".</summary>
     public static string FormatVersion(Version version) => $"{version.Major}.{version.Minor}.{Math.Max(0, version.Build)}";
@@ -120,7 +120,7 @@ public static class Installer
         var args = $"--uninstall-worker {Word(scope)} --parent-pid {Environment.ProcessId}" + (quiet ? " --quiet" : "");
         try
         {
-            Process.Start(new ProcessStartInfo(Path.Combine(copy, Path.GetFileName(CurrentExe)), args)
+            Process.Start(new ProcessStartInfo(Path.Combine(copy, AppName + ".exe"), args)
             {
                 UseShellExecute = true,
                 Verb = scope == InstallScope.Machine ? "runas" : "",
@@ -177,7 +177,7 @@ public static class Installer
         foreach (var file in files)
         {
             if (Path.GetFileName(file) is "settings.json" or "errors.log" || Path.GetFileName(file).StartsWith("chords")) continue;
-            var target = Path.Combine(to, Path.GetRelativePath(from, file));
+            var target = Path.Combine(to, SamePath(file, CurrentExe) ? AppName + ".exe" : Path.GetRelativePath(from, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target, overwrite: true);
         }

@@ -68,7 +68,8 @@ public sealed class LicenseService(AppSettings settings, Action save, string ver
     {
         get
         {
-            if (_checkedToken != settings.License)
+            if (_checkedToken != settings.License
+                || _saved.Trouble == LicenseProblem.None && _saved.Info?.ExpiresUtc <= DateTime.UtcNow)
             {
                 _saved = LicenseToken.Check(settings.License, Product.ProductCode, Here, Product.TrustedKeys);
                 _checkedToken = settings.License;

@@ -279,6 +279,7 @@ public partial class MainWindow : Window
                 _edited = true;
                 Fretboard.Fingering = _locked ? Fingering.Empty : keep;
                 UpdateEditState();
+                UpdateFingeringInfo();
             }
         }
         else SelectFingering(Math.Clamp(index, 0, Math.Max(0, _shapes.Count - 1)), play);
@@ -667,13 +668,14 @@ public partial class MainWindow : Window
 
     private void FingeringList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_syncing || FingeringList.SelectedIndex < 0) return;
+        int to = FingeringList.SelectedIndex;
+        if (_syncing || to < 0) return;
         if (_edited && !ConfirmDiscard())
         {
             _syncing = true; FingeringList.SelectedIndex = _index; _syncing = false;
             return;
         }
-        SelectFingering(FingeringList.SelectedIndex, play: S.PlayWhenChosen);
+        SelectFingering(to, play: S.PlayWhenChosen);
     }
 
     // Save first? Returns false if the switch should be cancelled.
