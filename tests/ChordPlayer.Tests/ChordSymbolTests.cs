@@ -39,6 +39,7 @@ public class ChordSymbolTests
         Assert.Equal([0, 4, 7, 10, 13, 18], chord.Intervals);
         Assert.Equal(7, chord.BassPitch);
         Assert.Equal("C E G B♭ D♭ F♯", string.Join(" ", chord.Notes().Select(ChordSymbol.Pretty)));
+        Assert.Equal([0, 4, 7, 9, 14, 18], ChordSymbol.Parse("C6/9#11")!.Intervals);
     }
 
     [Theory]

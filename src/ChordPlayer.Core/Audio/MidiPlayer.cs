@@ -137,18 +137,20 @@ public sealed class MidiPlayer : IDisposable
                 for (var i = 0; i < notes.Count; i++)
                 {
                     if (i > 0 && gapMs > 0) await Task.Delay(gapMs, playing);
-                    Sound(notes[i].String, notes[i].Note, Math.Clamp(velocity, 1, 127));
+                    Sound(notes[i].String, notes[i].Note, Math.Clamp(velocity, 1, 127), playing);
                 }
             }
             catch (OperationCanceledException) { }
         });
     }
 
-    private void Sound(int s, int note, int velocity)
+    private void Sound(int s, int note, int velocity, CancellationToken playing = default)
     {
         int struck;
         lock (_lock)
         {
+            // A strum stopped while its gap ran out sounds nothing more.
+            if (playing.IsCancellationRequested) return;
             Silence(s);
             Send(0x90 | s, note, velocity);
             _sounding[s] = note;

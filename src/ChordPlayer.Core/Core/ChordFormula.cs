@@ -47,7 +47,7 @@ public static class ChordFormula
     /// The distinct intervals <paramref name="suffix"/> implies, in ascending order.
     /// </summary>
     /// <remarks>
-    /// The extension match is closed with lookbehinds on <c>#</c>, <c>b</c>, <c>+</c>, <c>-</c>,
+    /// The extension match is closed with lookbehinds on <c>#</c>, <c>b</c>, <c>+</c>, <c>-</c>, <c>/</c>,
     /// <c>add</c> and <c>sus</c>, so an altered or added degree never passes for a bare extension.
     /// </remarks>
     public static IReadOnlyList<int> Intervals(string suffix, bool impliedMinor = false)
@@ -84,7 +84,7 @@ public static class ChordFormula
         }
 
         bool isMajor = Regex.IsMatch(normalized, "(maj|ma|M|Δ)(7|9|11|13)");
-        Match extended = Regex.Match(normalized, "(?<![#b+\\-]|add|sus)(13|11|9|7)");
+        Match extended = Regex.Match(normalized, "(?<![#b+\\-/]|add|sus)(13|11|9|7)");
         if (extended.Success && !seventh.HasValue)
         {
             // A bare extension (C13) takes the dominant seventh; a major one takes the major's.
