@@ -57,8 +57,9 @@ public partial class MainWindow : Window
 
         // A string the player sounds (a strum, a pluck, or Play this chord elsewhere) also plucks
         // in the picture.
-        _c.Player.StringSounded += (s, velocity) =>
+        Action<int, int> sounded = (s, velocity) =>
             Dispatcher.BeginInvoke(() => Fretboard.Vibrate(s, velocity / 115.0));
+        _c.Player.StringSounded += sounded;
 
         foreach (var instrument in MidiPlayer.Instruments)
         {
@@ -78,6 +79,7 @@ public partial class MainWindow : Window
             _c.SettingsChanged -= OnSettingsChanged;
             _c.LibraryReplaced -= OnLibraryReplaced;
             _c.Library.Changed -= OnLibraryEdited;
+            _c.Player.StringSounded -= sounded;
         };
 
         VariationList.SizeChanged += (_, _) => FitVariationColumns();
@@ -659,6 +661,8 @@ public partial class MainWindow : Window
         FindMessage.Text = chord.Type == null ? "Not one of the usual chord types: its fingerings are worked out from its notes."
             : _c.Library.Find(chord) == null ? "Not in your chord list: fingerings worked out by ChordPlayer." : "";
         if (chord.Name == _chord.Name) { if (play && !_locked) Strum(StrumDirection.Down); }
+        // The find timer (play: false) doesn't throw away a fingering the user is working on.
+        else if (_edited && !play) FindMessage.Text = "Save or undo your changes to this fingering to see " + chord.Display + ".";
         else ShowChord(chord, play: play);
     }
 
@@ -670,11 +674,14 @@ public partial class MainWindow : Window
     {
         int to = FingeringList.SelectedIndex;
         if (_syncing || to < 0) return;
+        var clicked = _shapes[to];
         if (_edited && !ConfirmDiscard())
         {
             _syncing = true; FingeringList.SelectedIndex = _index; _syncing = false;
             return;
         }
+        // Saving first can add to the list and shift the suggestions: find the clicked one again.
+        if (to >= _shapes.Count || !_shapes[to].Equals(clicked)) to = _shapes.IndexOf(clicked);
         SelectFingering(to, play: S.PlayWhenChosen);
     }
 
@@ -692,7 +699,9 @@ public partial class MainWindow : Window
         if (_shapes.Count == 0) return;
         int to = Math.Clamp(_index + delta, 0, _shapes.Count - 1);
         if (to == _index) return;
+        var next = _shapes[to];
         if (_edited && !ConfirmDiscard()) return;
+        if (to >= _shapes.Count || !_shapes[to].Equals(next)) to = _shapes.IndexOf(next);
         SelectFingering(to, play: true);
     }
 
