@@ -34,15 +34,15 @@ public static class VoicingFinder
 
         int minSounding = pitchClasses.Count <= 2 ? 2 : 4;
         var results = new Dictionary<Fingering, Candidate>();
-        int[] frets = new int[6];
+        int[] frets = new int[Fingering.StringCount];
 
-        for (int lo = 1; lo + 3 <= System.Math.Max(4, highestFret); lo++)
+        for (int lo = 1; lo + 3 <= Math.Max(4, highestFret); lo++)
         {
             int hi = lo + 3;
-            var options = new List<int>[6];
-            for (int s = 0; s < 6; s++)
+            var options = new List<int>[Fingering.StringCount];
+            for (int s = 0; s < Fingering.StringCount; s++)
             {
-                var o = new List<int> { -1 };
+                var o = new List<int> { Fingering.Muted };
                 if (pitchClasses.Contains(Fingering.OpenStrings[s] % 12)) o.Add(0);
                 for (int f = lo; f <= hi && f <= highestFret; f++)
                     if (pitchClasses.Contains((Fingering.OpenStrings[s] + f) % 12)) o.Add(f);
@@ -53,7 +53,7 @@ public static class VoicingFinder
 
             void Dfs(int s, int start)
             {
-                if (s == 6) { Score(start); return; }
+                if (s == Fingering.StringCount) { Score(start); return; }
                 foreach (int f in options[s])
                 {
                     frets[s] = f;
@@ -64,9 +64,9 @@ public static class VoicingFinder
 
         void Score(int lo)
         {
-            int sounding = 0, muted = 0, openCount = 0, low = -1, high = -1, bassEnough = int.MaxValue, bassEnoughString = -1;
+            int sounding = 0, muted = 0, openCount = 0, low = -1, high = -1, bassNote = int.MaxValue, bassString = -1;
             bool touches = false;
-            for (int s = 0; s < 6; s++)
+            for (int s = 0; s < Fingering.StringCount; s++)
             {
                 if (frets[s] >= 0)
                 {
@@ -76,19 +76,19 @@ public static class VoicingFinder
                     if (frets[s] == 0) openCount++;
                     if (frets[s] == lo) touches = true;
                     int p = Fingering.OpenStrings[s] + frets[s];
-                    if (p < bassEnough) { bassEnough = p; bassEnoughString = s; }
+                    if (p < bassNote) { bassNote = p; bassString = s; }
                 }
             }
 
             if (sounding < minSounding) return;
             if (!touches && !(lo == 1 && frets.All(f => f <= 0))) return;
-            if (bassEnough % 12 != bass) return;           // lowest sounding note must be the chord bass
+            if (bassNote % 12 != bass) return;             // lowest sounding note must be the chord bass
             for (int s = low; s <= high; s++) if (frets[s] < 0) muted++;
             if (muted > 1) return;                         // at most one interior mute
             if (5 - high > 2) return;                      // at most two muted top strings
 
             var pc = new int[12];
-            for (int s = 0; s < 6; s++) if (frets[s] >= 0) pc[(Fingering.OpenStrings[s] + frets[s]) % 12]++;
+            for (int s = 0; s < Fingering.StringCount; s++) if (frets[s] >= 0) pc[(Fingering.OpenStrings[s] + frets[s]) % 12]++;
             foreach (int r in required) if (pc[r] == 0) return;
 
             var f0 = new Fingering(frets, "Suggested");
@@ -104,7 +104,7 @@ public static class VoicingFinder
             if (high >= 0 && (Fingering.OpenStrings[high] + frets[high]) % 12 == root) score += 1.0; // highest note is the root
 
             if (!results.TryGetValue(f0, out var best) || best.Score < score)
-                results[f0] = new Candidate(f0, score, bassEnoughString);
+                results[f0] = new Candidate(f0, score, bassString);
         }
 
         return results.Values.ToList();
