@@ -6,15 +6,12 @@ namespace ChordPlayer.Core;
 /// </summary>
 public readonly record struct Note(int Letter, int Accidental)
 {
-    private readonly int _letter = Letter;
-    private readonly int _accidental = Accidental;
-
     private const string Letters = "CDEFGAB";
 
     /// <summary>0 for C, 1 for D, 2 for E, 3 for F, 4 for G, 5 for A, 6 for B.</summary>
-    public int Letter { get => _letter; init => _letter = value; }
+    public int Letter { get; init; } = Letter;
 
-    public int Accidental { get => _accidental; init => _accidental = value; }
+    public int Accidental { get; init; } = Accidental;
 
     /// <summary>The pitch: a number mod 12, C = 0.</summary>
     public int Pitch => Mod(Naturals[Letter] + Accidental, 12);
