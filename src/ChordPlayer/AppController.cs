@@ -187,9 +187,9 @@ public sealed class AppController : IDisposable
     public string? RestoreBuiltInChords()
     {
         _chordSaveTimer.Stop();
-        var problem = _chordStore.RestoreBuiltIn(out var library);
+        var backup = _chordStore.RestoreBuiltIn(out var library);
         ReplaceLibrary(library);
-        return problem;
+        return backup;
     }
 
     public string? ReloadChords()

@@ -297,9 +297,9 @@ public partial class MainWindow : Window
     {
         var library = _c.Library.Find(_chord)?.Fingerings ?? [];
         // The more fingerings the chord list already has, the fewer suggestions are added.
-        var reviewLimit = library.Count >= 6 ? 3 : library.Count >= 3 ? 5 : 8;
-        var suggested = VoicingFinder.Find(_chord, reviewLimit + 2, Math.Max(12, S.FretsShown))
-            .Where(f => !library.Contains(f)).Take(reviewLimit);
+        var suggestionLimit = library.Count >= 6 ? 3 : library.Count >= 3 ? 5 : 8;
+        var suggested = VoicingFinder.Find(_chord, suggestionLimit + 2, Math.Max(12, S.FretsShown))
+            .Where(f => !library.Contains(f)).Take(suggestionLimit);
         _shapes = library.Concat(suggested).ToList();
         _libCount = library.Count;
 
@@ -821,8 +821,8 @@ public partial class MainWindow : Window
     private void UpdateChordInfo()
     {
         ChordTitle.Text = _chord.Display;
-        var long_ = _chord.LongName;
-        LongNameText.Text = char.ToUpperInvariant(long_[0]) + long_[1..];
+        var longName = _chord.LongName;
+        LongNameText.Text = char.ToUpperInvariant(longName[0]) + longName[1..];
         var notes = _chord.Notes().Select(ChordSymbol.Pretty).ToList();
         NotesText.Text = string.Join("  ", notes) + (_chord.Bass is { } b ? "   (bass " + ChordSymbol.Pretty(b) + ")" : "");
         FormulaText.Text = string.Join("  ", _chord.Formula());
@@ -878,12 +878,12 @@ public partial class MainWindow : Window
     // Hearing it
     // ---------------------------------------------------------------
 
-    private List<(int s, int fret)> SoundingStrings()
+    private List<(int s, int note)> SoundingStrings()
     {
-        var list = new List<(int s, int fret)>();
+        var list = new List<(int s, int note)>();
         if (_locked) return list;
         for (int s = 0; s < 6; s++)
-            if (_current.NoteOn(s) is { } fret) list.Add((s, fret));
+            if (_current.NoteOn(s) is { } note) list.Add((s, note));
         return list;
     }
 
@@ -891,8 +891,8 @@ public partial class MainWindow : Window
 
     private void PluckString(int s, int velocity, bool animate)
     {
-        if (_locked || _current.NoteOn(s) is not { } fret) return;
-        _c.Player.Pluck(s, fret, velocity);
+        if (_locked || _current.NoteOn(s) is not { } note) return;
+        _c.Player.Pluck(s, note, velocity);
         if (animate) Fretboard.Vibrate(s, velocity / 115.0);
     }
 
