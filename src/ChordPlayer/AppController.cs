@@ -106,7 +106,7 @@ public sealed class AppController : IDisposable
         }
         else
         {
-            ShowSettings("license");
+            ShowSettings(SettingsWindow.LicensePage);
             MessageBox.Show(_settingsWindow, outcome.Message, "ChordPlayer",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using ChordPlayer.Audio;
 using ChordPlayer.Controls;
 using ChordPlayer.Core;
+using ChordPlayer.Licensing;
 using ChordPlayer.Models;
 using ChordPlayer.Services;
 using Microsoft.Win32;
@@ -257,7 +258,7 @@ public partial class MainWindow : Window
         var first = _c.Library.Find(chord)?.Fingerings.FirstOrDefault()
             ?? VoicingFinder.Find(chord, 1, 15).FirstOrDefault();
         if (first is null) return;
-        _c.Player.Strum(Enumerable.Range(0, 6).Where(s => first.NoteOn(s) != null)
+        _c.Player.Strum(Enumerable.Range(0, Fingering.StringCount).Where(s => first.NoteOn(s) != null)
             .Select(s => (s, first.NoteOn(s)!.Value)).ToList());
     }
 
@@ -741,7 +742,7 @@ public partial class MainWindow : Window
         if (License.FullAccess) return true;
         if (MessageBox.Show(this, "Saving fingerings to your chord list is part of the full version. Open the License page?",
                 "ChordPlayer", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-            _c.ShowSettings("license");
+            _c.ShowSettings(SettingsWindow.LicensePage);
         return false;
     }
 
@@ -882,7 +883,7 @@ public partial class MainWindow : Window
     {
         var list = new List<(int s, int note)>();
         if (_locked) return list;
-        for (int s = 0; s < 6; s++)
+        for (int s = 0; s < Fingering.StringCount; s++)
             if (_current.NoteOn(s) is { } note) list.Add((s, note));
         return list;
     }
@@ -998,12 +999,12 @@ public partial class MainWindow : Window
         }
         StatusRun.Text = License.TrialOver
             ? "Free version: major, minor and 7th chords in every key. "
-            : $"Free trial: day {Math.Min(License.TrialDay, 15)} of 15, everything works. ";
+            : $"Free trial: day {Math.Min(License.TrialDay, ProductLicensing.TrialDays)} of {ProductLicensing.TrialDays}, everything works. ";
         StatusLink.Inlines.Clear();
-        StatusLink.Inlines.Add(new Run(License.TrialOver ? "Unlock every chord…" : "Buy the full version ($9.95)…"));
+        StatusLink.Inlines.Add(new Run(License.TrialOver ? "Unlock every chord…" : $"Buy the full version ({ProductLicensing.PriceText})…"));
     }
 
-    private void License_Click(object sender, RoutedEventArgs e) => _c.ShowSettings("license");
+    private void License_Click(object sender, RoutedEventArgs e) => _c.ShowSettings(SettingsWindow.LicensePage);
 
     // ---------------------------------------------------------------
     // Chord list file (a backup copy, or to take it with you when moving)
@@ -1072,7 +1073,7 @@ public partial class MainWindow : Window
     private void Settings_Click(object sender, RoutedEventArgs e) => _c.ShowSettings();
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
     private void Help_Click(object sender, RoutedEventArgs e) => Help.Open("chords.html");
-    private void About_Click(object sender, RoutedEventArgs e) => _c.ShowSettings("about");
+    private void About_Click(object sender, RoutedEventArgs e) => _c.ShowSettings(SettingsWindow.AboutPage);
 
     private void Shortcuts_Click(object sender, RoutedEventArgs e)
     {

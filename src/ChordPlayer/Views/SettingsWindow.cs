@@ -170,7 +170,7 @@ public partial class SettingsWindow : Window
     private void PlaySample()
     {
         var sample = Fingering.Parse("3 2 0 0 0 3", "Mine");
-        var notes = Enumerable.Range(0, 6)
+        var notes = Enumerable.Range(0, Fingering.StringCount)
             .Where(s => sample.NoteOn(s) is not null)
             .Select(s => (s, sample.NoteOn(s)!.Value))
             .ToList();
@@ -439,7 +439,7 @@ public partial class SettingsWindow : Window
         LicenseStatusText.Text = license.StatusText();
 
         BuyPanel.Visibility = unlocked ? Visibility.Collapsed : Visibility.Visible;
-        BuyButton.Content = "Buy the full version – $9.95";
+        BuyButton.Content = "Buy the full version – " + ProductLicensing.PriceText;
 
         DeactivateButton.Visibility = unlocked ? Visibility.Visible : Visibility.Collapsed;
 
