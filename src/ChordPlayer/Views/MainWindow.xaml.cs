@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     }
 
     private AppSettings S => _c.Settings;
-    private Services.LicenseService License => _c.License;
+    private LicenseService License => _c.License;
 
     public void ShowAndActivate()
     {
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         SelectSoundUi();
     }
 
-    private void OnSettingChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnSettingChanged(object? sender, PropertyChangedEventArgs e)
     {
         switch (e.PropertyName)
         {
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
                 Label = ChordSymbol.Pretty(bass),
                 Detail = inner && !locked ? Ordinal(ChordTypes.IntervalName(tone.interval, _chord.Type)) : "",
                 Weight = inner ? FontWeights.SemiBold : FontWeights.Normal,
-                Value = p, Locked = License.CanUse(chord) == false,
+                Value = p, Locked = locked,
                 ToolTip = chord.Display + (inner ? ": the chord's " + ChordTypes.IntervalName(tone.interval, _chord.Type) + " in the bass" : ": an added bass note")
                     + (inLibrary.Contains(p) ? " · in your chord list" : " · fingerings worked out by ChordPlayer"),
             });

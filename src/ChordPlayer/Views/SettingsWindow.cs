@@ -74,7 +74,7 @@ public partial class SettingsWindow : Window
 
         FretsCombo.SelectedItem = FretsCombo.Items.Cast<ComboBoxItem>()
                                       .FirstOrDefault(i => (string?)i.Tag == Settings.FretsShown.ToString())
-                                  ?? (object)FretsCombo.Items[1];
+                                  ?? FretsCombo.Items[1];
 
         LabelsCombo.SelectedIndex = (int)Settings.Labels;
 
@@ -97,7 +97,7 @@ public partial class SettingsWindow : Window
 
         OutputCombo.SelectedItem = OutputCombo.Items.Cast<ComboBoxItem>()
                                        .FirstOrDefault(i => (string?)i.Tag == (Settings.MidiOutput ?? ""))
-                                   ?? (object)OutputCombo.Items[0];
+                                   ?? OutputCombo.Items[0];
         OutputProblem.Text = _controller.Player.Problem ?? "";
 
         _loading = false;
@@ -112,7 +112,7 @@ public partial class SettingsWindow : Window
             AboutPage => PageAbout,
             SoundPage => PageSound,
             ChordsPage => PageChords,
-            _ => (FrameworkElement)PageFretboard,
+            _ => PageFretboard,
         });
     }
 
